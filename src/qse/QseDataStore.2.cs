@@ -9,13 +9,8 @@ namespace velmenix.qse
     /// the categories it was merged under. All string keys compare case-insensitively, so "Width"
     /// and "width" share one entry.
     /// </summary>
-    public sealed class QseDataStore
+    public sealed partial class QseDataStore
     {
-        public Dictionary<string, Dictionary<string, Dictionary<string, List<ElementId>>>>
-            Tree { get; } =
-                new Dictionary<string, Dictionary<string, Dictionary<string, List<ElementId>>>>(
-                    StringComparer.OrdinalIgnoreCase);
-
         public Dictionary<ElementId, HashSet<string>> ElementCategories { get; } =
             new Dictionary<ElementId, HashSet<string>>();
 

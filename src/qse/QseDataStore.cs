@@ -24,7 +24,7 @@ namespace velmenix.qse
     /// </list>
     /// </para>
     /// </summary>
-    public class QseDataStore
+    public partial class QseDataStore
     {
         // 4-level deep tree: Category → Parameter → Value → ElementIds
         public Dictionary<string, Dictionary<string, Dictionary<string, List<ElementId>>>> Tree { get; set; }

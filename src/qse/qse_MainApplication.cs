@@ -3,6 +3,7 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Events;
 using System;
+using System.Windows.Media.Imaging;
 
 
 namespace velmenix.qse
@@ -10,6 +11,24 @@ namespace velmenix.qse
     // ── Application: ribbon registration ────────────────────────────────────
     public class Application : IExternalApplication
     {
+        public Autodesk.Revit.UI.Result OnStartup(UIControlledApplication application)
+        {
+            // The tab may already exist when another add-in of the same vendor created it.
+            try { application.CreateRibbonTab(Glb.TabName); }
+            catch (Exception) { }
+
+            RibbonPanel panel = application.CreateRibbonPanel(Glb.TabName, Glb.PanelName);
+            var button = new PushButtonData(Glb.ButtonName, Glb.ButtonText,
+                typeof(Main).Assembly.Location, Glb.AssemblyName)
+            {
+                ToolTip = Glb.ButtonTtip,
+                Image = new BitmapImage(new Uri(Glb.ButtonIcon)),
+                LargeImage = new BitmapImage(new Uri(Glb.ButtonImage))
+            };
+            panel.AddItem(button);
+            return Autodesk.Revit.UI.Result.Succeeded;
+        }
+
         public Autodesk.Revit.UI.Result OnShutdown(UIControlledApplication application)
         {
             return Autodesk.Revit.UI.Result.Succeeded;
@@ -36,9 +55,9 @@ namespace velmenix.qse
 
             // Without an active UI document there is nothing to scan. Family documents get a
             // message; other cases return quietly, and both report Succeeded.
-            if (Glb.uiDoc() == null)
+            if (Glb.uiDoc()?.Document.IsFamilyDocument != false)
             {
-                if (Glb.doc()?.IsFamilyDocument == true)
+                if (Glb.uiDoc() != null)
                     AcMessageBox.Show(
                         "QSE cannot be run in a family document. " +
                         "Please switch to a project document.",

@@ -229,6 +229,7 @@ namespace velmenix.Pages.Home
             _isolateHandler.IsolateFailed += OnIsolateFailed;
             _sectionBoxHandler.SectionBoxComplete += OnSectionBoxComplete;
             _sectionBoxHandler.SectionBoxFailed += OnSectionBoxFailed;
+            _clearSelHandler.ClearComplete += () => _dispatcher.Invoke(CloseWindow);
         }
 
         public void BeginInitialLoad()
@@ -283,7 +284,7 @@ namespace velmenix.Pages.Home
             // The shared request is filled before Raise, and the handler reads it later when Revit
             // runs the event.
             _filterHandler.Request.SelectedNodes = checked_;
-            _filterHandler.Request.Mode = IsOrMode ? FilterMode.Or : FilterMode.And;
+            _filterHandler.Request.Mode = IsOrMode ? FilterMode.OR : FilterMode.AND;
             StatusText = $"Selecting {checked_.Count} condition(s) in {(IsOrMode ? "OR" : "AND")} mode…";
             _filterEvent.Raise();
         }
