@@ -36,7 +36,7 @@ namespace QseTests
             var wallType = _doc.Add(new ElementType { Name = "Basic 200", Category = Walls });
             var doorType = _doc.Add(new ElementType { Name = "Single 900", Category = Doors });
 
-            string[] marks = { "A", "B", null };
+            string[] marks = { "A", "B", "" };
             string[] ratings = { "1 hr", "2 hr", "1 hr" };
             for (int i = 0; i < 3; i++)
                 _walls.Add(_doc.Add(new Element { Name = "Wall", Category = Walls, TypeId = wallType.Id, BoundingBox = Box(i * 10, 0, 0, i * 10 + 10, 1, 3) })

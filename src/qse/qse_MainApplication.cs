@@ -126,9 +126,9 @@ namespace velmenix.qse
         {
             // Any failure here, including having no open document, is swallowed so that switching
             // views never breaks on the title update.
-            Document doc = Glb.doc();
             try
             {
+                Document doc = Glb.doc();
                 Glb.SetTitle(doc.Title + ".rvt");
             }
             catch { }
