@@ -9,9 +9,9 @@ using System.Linq;
 
 namespace Autodesk.Revit.DB
 {
-    public enum BuiltInCategory { INVALID = -1, OST_Doors = -2000023, OST_Walls = -2000011 }
+    public enum BuiltInCategory { OST_Doors = -2000023, OST_Walls = -2000011 }
     public enum BuiltInParameter { INVALID = -1 }
-    public enum CategoryType { Invalid, Model, Annotation, Internal, AnalyticalModel }
+    public enum CategoryType { Invalid, Model, Annotation }
     public enum StorageType { None, Integer, Double, String, ElementId }
     public enum TemporaryViewMode { TemporaryHideIsolate = 1 }
 
@@ -313,11 +313,7 @@ namespace Autodesk.Revit.UI.Selection
 
 namespace Autodesk.Revit.UI.Events
 {
-    public class ViewActivatedEventArgs : EventArgs
-    {
-        public ViewActivatedEventArgs(Autodesk.Revit.DB.View currentActiveView) { CurrentActiveView = currentActiveView; }
-        public Autodesk.Revit.DB.View CurrentActiveView { get; }
-    }
+    public class ViewActivatedEventArgs : EventArgs { }
 }
 
 namespace Autodesk.Revit.UI
@@ -326,7 +322,7 @@ namespace Autodesk.Revit.UI
     using Autodesk.Revit.UI.Events;
 
     public enum Result { Failed = -1, Succeeded = 0, Cancelled = 1 }
-    public enum ExternalEventRequest { Accepted, Pending, Denied, TimedOut }
+    public enum ExternalEventRequest { Accepted, Denied }
 
     public interface IExternalCommand
     {
@@ -394,7 +390,7 @@ namespace Autodesk.Revit.UI
 
         public event EventHandler<ViewActivatedEventArgs> ViewActivated;
 
-        internal void OnViewActivated(View view) => ViewActivated?.Invoke(this, new ViewActivatedEventArgs(view));
+        internal void OnViewActivated() => ViewActivated?.Invoke(this, new ViewActivatedEventArgs());
     }
 
     public class UIDocument
@@ -411,7 +407,7 @@ namespace Autodesk.Revit.UI
         public View ActiveView
         {
             get => _activeView;
-            set { _activeView = value; Application?.OnViewActivated(value); }
+            set { _activeView = value; Application?.OnViewActivated(); }
         }
 
         /// <summary>Zooming the view to the elements is the renderer's work; the stand-in only checks the ids.</summary>
@@ -444,9 +440,8 @@ namespace Autodesk.Revit.UI
 
     public class RibbonItem
     {
-        internal RibbonItem(RibbonItemData data) { Name = data.Name; ItemText = data.Text; }
+        internal RibbonItem(RibbonItemData data) { Name = data.Name; }
         public string Name { get; }
-        public string ItemText { get; }
     }
 
     public class RibbonPanel
@@ -463,31 +458,23 @@ namespace Autodesk.Revit.UI
             _items.Add(item);
             return item;
         }
-
-        public IList<RibbonItem> GetItems() => _items.ToList();
     }
 
     public class UIControlledApplication
     {
-        private readonly Dictionary<string, List<RibbonPanel>> _tabs = new Dictionary<string, List<RibbonPanel>>();
+        private readonly HashSet<string> _tabs = new HashSet<string>();
 
         public void CreateRibbonTab(string tabName)
         {
-            if (_tabs.ContainsKey(tabName))
+            if (!_tabs.Add(tabName))
                 throw new ArgumentException("A tab named " + tabName + " already exists.");
-            _tabs[tabName] = new List<RibbonPanel>();
         }
 
         public RibbonPanel CreateRibbonPanel(string tabName, string panelName)
         {
-            if (!_tabs.TryGetValue(tabName, out var panels))
+            if (!_tabs.Contains(tabName))
                 throw new ArgumentException("No tab named " + tabName + " exists.");
-            var panel = new RibbonPanel(panelName);
-            panels.Add(panel);
-            return panel;
+            return new RibbonPanel(panelName);
         }
-
-        public List<RibbonPanel> GetRibbonPanels(string tabName) =>
-            _tabs.TryGetValue(tabName, out var panels) ? panels.ToList() : new List<RibbonPanel>();
     }
 }
