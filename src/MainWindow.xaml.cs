@@ -9,6 +9,8 @@ namespace velmenix
         {
             // The pages read Glb.license, Glb.computer and the view models while they are built.
             Glb.InitProject(this);
+            // Home stays off until SetFunctionality sets it from the licence.
+            Glb.HomeVM.pageEnabled = false;
             InitializeComponent();
         }
 

@@ -2,6 +2,7 @@ using System;
 using System.Globalization;
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography;
 using System.Text;
 using System.Threading.Tasks;
 using velmenix.licensing;
@@ -32,11 +33,18 @@ namespace QseTests
         }
 
         [Fact]
-        public void LicenceForAnotherComputer_ExpiredOrUnreadable_IsNotValid()
+        public void LicenceForAnotherComputer_Expired_Unreadable_OrNotSignedByTheServer_IsNotValid()
         {
             var other = new LicenseInfo(Computer, null, Licence("0000-0000-0000-0000-0000", DateTime.Now.AddDays(30)), App, "");
             var expired = new LicenseInfo(Computer, null, Licence(Computer.requestCode, DateTime.Now.AddDays(-1)), App, "");
             var unreadable = new LicenseInfo(Computer, null, "<License><ExpiryDate>soon", App, "");
+            string current = Licence(Computer.requestCode, DateTime.Now.AddDays(30));
+            var unsigned = new LicenseInfo(Computer, null, current, App, "");
+            string signature;
+            using (var otherKey = new RSACryptoServiceProvider(2048))
+                signature = Convert.ToBase64String(otherKey.SignData(LicenseFile.Parse(current).SignedData(), "SHA256"));
+            var signedByAnotherKey = new LicenseInfo(Computer, null,
+                current.Replace("</License>", "<Signature>" + signature + "</Signature></License>"), App, "");
 
             Assert.False(other.valid);
             Assert.Equal("License is for another computer. ", other.status);
@@ -46,6 +54,11 @@ namespace QseTests
             Assert.Equal("0", expired.daysLeft);
             Assert.False(unreadable.valid);
             Assert.Equal("License file is not readable. ", unreadable.status);
+            Assert.Equal("", unreadable.existingLicenseFile.Organization);
+            Assert.False(unsigned.valid);
+            Assert.Equal("License signature is not valid. ", unsigned.status);
+            Assert.False(signedByAnotherKey.valid);
+            Assert.Equal("License signature is not valid. ", signedByAnotherKey.status);
         }
 
         [Fact]

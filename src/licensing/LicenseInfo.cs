@@ -1,15 +1,14 @@
 using System;
 using System.Globalization;
 using System.IO;
+using System.Security.Cryptography;
+using System.Text;
 using System.Xml.Linq;
 
 namespace velmenix.licensing
 {
     /// <summary>
-    /// The details a licence carries. A licence is plain XML:
-    /// <c>&lt;License&gt;&lt;Application/&gt;&lt;Type/&gt;&lt;Function/&gt;&lt;Stamp/&gt;&lt;RequestCode/&gt;
-    /// &lt;UserName/&gt;&lt;Organization/&gt;&lt;Email/&gt;&lt;IssueDate/&gt;&lt;ExpiryDate/&gt;&lt;/License&gt;</c>,
-    /// with both dates written as dd.MM.yyyy HH:mm:ss.
+    /// The details a licence carries, as the licence server issues and signs it.
     /// </summary>
     public class LicenseFile
     {
@@ -23,6 +22,7 @@ namespace velmenix.licensing
         public string Email;
         public string IssueDate;
         public string ExpiryDate;
+        public string Signature;
 
         public static LicenseFile Parse(string xml)
         {
@@ -40,18 +40,30 @@ namespace velmenix.licensing
                 Organization = Read("Organization"),
                 Email = Read("Email"),
                 IssueDate = Read("IssueDate"),
-                ExpiryDate = Read("ExpiryDate")
+                ExpiryDate = Read("ExpiryDate"),
+                Signature = Read("Signature")
             };
         }
+
+        /// <summary>
+        /// What the licence server signs: the field values in this order, one a line, in UTF-8.
+        /// </summary>
+        public byte[] SignedData() => Encoding.UTF8.GetBytes(string.Join("\n",
+            Application, Type, Function, Stamp, RequestCode, UserName, Organization, Email, IssueDate, ExpiryDate));
     }
 
     /// <summary>
-    /// Reads a licence from its XML text, or else from the licence file, and checks it against
-    /// this application, this computer's request code, its expiry date and the first-run stamp.
+    /// Reads a licence that the licence server issued and signed, from its XML text (or from a licence
+    /// file when a path is given), and checks it and the server's signature.
     /// </summary>
     public class LicenseInfo
     {
         public const string DateFormat = "dd.MM.yyyy HH:mm:ss";
+
+        /// <summary>
+        /// The licence server's RSA public key (SHA-256 signatures); to be replaced by the server's own.
+        /// </summary>
+        public const string ServerPublicKey = "<RSAKeyValue><Modulus>3weST5+eONGaTti1uYZDjoAOjPUm7MZHKuAiTwEVyTYaZ1y8QMMCqGYXfU5qZXwOnRLEygFRNabw/glrdyH+ekcFoiUp7COpqYh2Z4n076+XzWfGyBJnpvisS6Ic8YOqAbk56IUtBRor1WeaZztf6cg+vG6AqXJ6Iuia+MqW6tn1YBTnO72YLDeK9NGxdDss2Pt04D7RcYp48hjfxNbpTXp9FVT8J1746BPUiuQVT8MTSGB7PODwDWByW5qmgwVuQ+buCvZAZqRO5784oBYaXbCvQJNCet4t6xt+C8ajB0nTOHiaDfWPVd5j21csvHiPz62KY7//1Vckjy84JIuMlQ==</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
 
         public Hardware PC;
         public string application;
@@ -92,6 +104,7 @@ namespace velmenix.licensing
             catch (Exception)
             {
                 status = "License file is not readable. ";
+                existingLicenseFile = LicenseFile.Parse("<License/>");
                 return;
             }
 
@@ -110,10 +123,28 @@ namespace velmenix.licensing
                 status = "System clock is earlier than the first run. ";
             else if (expiry < Now)
                 status = "License has expired. ";
+            else if (!SignedByServer(existingLicenseFile))
+                status = "License signature is not valid. ";
             else
             {
                 status = type + " license is valid. ";
                 valid = true;
+            }
+        }
+
+        private static bool SignedByServer(LicenseFile file)
+        {
+            try
+            {
+                using (var rsa = new RSACryptoServiceProvider())
+                {
+                    rsa.FromXmlString(ServerPublicKey);
+                    return rsa.VerifyData(file.SignedData(), "SHA256", Convert.FromBase64String(file.Signature));
+                }
+            }
+            catch (Exception)
+            {
+                return false;
             }
         }
 
