@@ -196,8 +196,8 @@ public static class Glb
 
         // OptionsViewModel
 
-        OptionsVM.file01 = Stringer.RegRead(RegPath, "file01", KnownFolder.Documents.ToString());
-        OptionsVM.folder01 = Stringer.RegRead(RegPath, "folder01", KnownFolder.Pictures.ToString());
+        OptionsVM.file01 = Stringer.RegRead(RegPath, "file01", KnownFolders.GetPath(KnownFolder.Documents));
+        OptionsVM.folder01 = Stringer.RegRead(RegPath, "folder01", KnownFolders.GetPath(KnownFolder.Pictures));
         OptionsVM.check01IsChecked = Convert.ToBoolean(Stringer.RegRead(RegPath, "check01IsChecked", "false"));
         OptionsVM.radio01IsChecked = Convert.ToBoolean(Stringer.RegRead(RegPath, "radio01IsChecked", "false"));
         OptionsVM.radio02IsChecked = Convert.ToBoolean(Stringer.RegRead(RegPath, "radio02IsChecked", "false"));

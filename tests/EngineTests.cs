@@ -273,6 +273,8 @@ namespace QseTests
         [Fact]
         public void LegacyExpand_MergesEveryParameterOfOneCategory_AndDescribeCountsTheFilter()
         {
+            // A second Mark and a real Type parameter are read once, Type through the type name.
+            _walls[0].AddParameter("Mark", "Z").AddParameter("Type", "Custom");
             var expand = new QseExpandEventHandler(_engine.CollectHandler);
             QseCategoryDetail detail = null;
             expand.ExpandComplete += d => detail = d;
@@ -284,6 +286,8 @@ namespace QseTests
             var tree = _engine.CollectHandler.DataStore.Tree["Walls"];
             Assert.Equal(new[] { "Base Constraint", "Fire Rating", "Mark", "Type" }, tree.Keys.OrderBy(k => k));
             Assert.Equal(3, tree["Type"]["Basic 200"].Count);
+            Assert.Single(tree["Type"]);
+            Assert.Equal(3, tree["Mark"].Values.Sum(ids => ids.Count));
             var nodes = new List<SelectionNode> { new SelectionNode { CategoryName = "Walls", ParameterName = "Fire Rating", ParameterValue = "1 hr" } };
             Assert.Equal("[QSE] OR filter → 2 element(s) selected from 1 checked node(s).",
                 new FilterEngine().Describe(_engine.CollectHandler.DataStore, nodes, FilterMode.OR));

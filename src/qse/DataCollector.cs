@@ -443,17 +443,19 @@ namespace velmenix.qse
                 new Dictionary<string, List<ElementId>>(16, StringComparer.OrdinalIgnoreCase);
 
             // One element can add to several parameter buckets and, when its type has a name, to
-            // the Type bucket.
+            // the Type bucket. As in Phase 2b, the first parameter of a name wins and a real
+            // parameter named Type is read through the sentinel path.
             foreach (Element elem in elements)
             {
                 var typeName = GetTypeName(elem, typeNameCache);
                 if (!string.IsNullOrEmpty(typeName))
                     AddToDetail(detail.Parameters, TYPE_PARAM_SENTINEL, typeName, elem.Id);
 
+                var readNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { TYPE_PARAM_SENTINEL };
                 foreach (Parameter param in elem.GetOrderedParameters())
                 {
                     string pName = param.Definition.Name;
-                    if (!parameterNames.Contains(pName)) continue;
+                    if (!parameterNames.Contains(pName) || !readNames.Add(pName)) continue;
 
                     string displayValue = GetDisplayValue(param, doc, elemNameCache);
                     string value = string.IsNullOrEmpty(displayValue) ? NullValueDisplay : displayValue;

@@ -109,7 +109,8 @@ namespace velmenix.qse
                 Glb.MainWin.Show();
 
                 // Subscribed only when a new window is built, so refocusing an existing window
-                // adds no second handler.
+                // adds no second handler; the one a closed window left is removed first.
+                commandData.Application.ViewActivated -= OnViewActivated;
                 commandData.Application.ViewActivated +=
                     new EventHandler<ViewActivatedEventArgs>(OnViewActivated);
             }
@@ -122,7 +123,7 @@ namespace velmenix.qse
             return Autodesk.Revit.UI.Result.Succeeded;
         }
 
-        private void OnViewActivated(object sender, ViewActivatedEventArgs e)
+        private static void OnViewActivated(object sender, ViewActivatedEventArgs e)
         {
             // Any failure here, including having no open document, is swallowed so that switching
             // views never breaks on the title update.

@@ -40,14 +40,14 @@ namespace velmenix.Pages.Help
                 try
                 {
                     //Smtp setting trough Yandex
-                    SmtpClient smtp = new SmtpClient("smtp.yandex.com");
+                    using SmtpClient smtp = new SmtpClient("smtp.yandex.com");
                     smtp.Port = 587;
                     smtp.Credentials = new System.Net.NetworkCredential("support@mailer.example", System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(string.Concat("TnX5NW2xEwI3LKyoyTTysU=")))); //b64'd
                     smtp.EnableSsl = true;
                     smtp.DeliveryMethod = SmtpDeliveryMethod.Network;
                     smtp.UseDefaultCredentials = false;
 
-                    MailMessage mail = new MailMessage();
+                    using MailMessage mail = new MailMessage();
                     mail.From = new MailAddress("support@mailer.example");
 
                     mail.To.Add(new MailAddress("inbox@mailer.example"));

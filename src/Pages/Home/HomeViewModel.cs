@@ -60,6 +60,12 @@ namespace velmenix.Pages.Home
         /// handler's single Request. The completion callback starts the next one.
         /// </summary>
         private bool _paramNamesEventInFlight;
+        /// <summary>
+        /// Value loads wait here for the same reason: one event in flight, and its completion
+        /// callback starts the next.
+        /// </summary>
+        private readonly Queue<ParamValuesRequest> _pendingParamValuesQueue = new Queue<ParamValuesRequest>();
+        private bool _paramValuesEventInFlight;
         private int _preloadTotal;
         private int _preloadCompleted;
         private bool _scanSelectedOnly;
@@ -428,7 +434,7 @@ namespace velmenix.Pages.Home
         }
 
         /// <summary>
-        /// Value loads are not queued. Each call replaces the handler's Request and raises at once.
+        /// Value loads are queued. A request is raised at once only when no value load is in flight.
         /// </summary>
         private void OnParamExpandRequested(QseNode paramNode)
         {
@@ -440,13 +446,22 @@ namespace velmenix.Pages.Home
 
             if (!_categoryElementIds.TryGetValue(catNode.Name, out var elementIds)) return;
 
-            _paramValuesHandler.Request = new ParamValuesRequest
+            _pendingParamValuesQueue.Enqueue(new ParamValuesRequest
             {
                 CategoryName = catNode.Name,
                 ParameterName = paramNode.Name,
                 ElementIds = elementIds
-            };
-            StatusText = $"Loading values for '{catNode.Name} / {paramNode.Name}'…";
+            });
+            if (!_paramValuesEventInFlight) DispatchNextParamValuesLoad();
+        }
+
+        private void DispatchNextParamValuesLoad()
+        {
+            _paramValuesEventInFlight = _pendingParamValuesQueue.Count > 0;
+            if (!_paramValuesEventInFlight) return;
+            var request = _pendingParamValuesQueue.Dequeue();
+            _paramValuesHandler.Request = request;
+            StatusText = $"Loading values for '{request.CategoryName} / {request.ParameterName}'…";
             _paramValuesEvent.Raise();
         }
 
@@ -482,6 +497,7 @@ namespace velmenix.Pages.Home
                 StatusText = $"'{catName} / {paramName}' — {values.Count} distinct values.";
                 Notify(nameof(CheckedCountLabel));
             });
+            _dispatcher.Invoke(DispatchNextParamValuesLoad);
         }
 
         private void OnParamValuesFailed(string catName, string paramName, Exception ex)
@@ -493,6 +509,7 @@ namespace velmenix.Pages.Home
                     paramNode.FulfillLazyLoad(new[] { new QseNode($"Error loading values: {ex.Message}", isDummy: true) });
                 StatusText = $"Failed to load values for '{catName}/{paramName}': {ex.Message}";
             });
+            _dispatcher.Invoke(DispatchNextParamValuesLoad);
         }
 
         private void RaiseClearAndClose()
@@ -558,8 +575,8 @@ namespace velmenix.Pages.Home
 
         private void BuildTree(QseCategoryScan scan)
         {
-            // Clears all per-scan state, including the queue and in-flight flag. Late callbacks
-            // for old categories then fail their dictionary lookups and are ignored.
+            // Clears all per-scan state, including both queues and the names in-flight flag. Late
+            // callbacks for old categories then fail their dictionary lookups and are ignored.
             _allRoots.Clear();
             _categoryNodes.Clear();
             _categoryElementIds.Clear();
@@ -568,6 +585,7 @@ namespace velmenix.Pages.Home
             _pendingParamNamesQueue.Clear();
             _paramNamesRequested.Clear();
             _paramNamesEventInFlight = false;
+            _pendingParamValuesQueue.Clear();
             _preloadTotal = 0;
             _preloadCompleted = 0;
 
