@@ -1,99 +1,88 @@
+using velmenix.licensing;
+using System;
+using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 
 namespace velmenix.Pages.Certificate
 {
-    public class StatusViewModel : System.ComponentModel.INotifyPropertyChanged
+    /// <summary>
+    /// A plain code and name pair.
+    /// </summary>
+    public class Country
     {
-        private string _title;
-        private string _subtitle;
+        public string Code { get; set; }
+        public string Name { get; set; }
+        public Country(string _Code, string _Name)
+        {
+            Code = _Code;
+            Name = _Name;
+        }
+    }
+    public partial class Status : UserControl
+    {
+        public Status()
+        {
+            InitializeComponent();
+            this.DataContext = Glb.StatusVM;
+            StatusInit();
+        }
+        /// <summary>
+        /// Copies the current license values once. Later changes to Glb.license reach the view only
+        /// when this runs again.
+        /// </summary>
+        public void StatusInit()
+        {
+            Glb.StatusVM.licenseStatus = Glb.license.status;
+            Glb.StatusVM.licenseId = Glb.license.stamp;
+            Glb.StatusVM.licenseFunction = Glb.license.function;
+            Glb.StatusVM.issueDate = Glb.license.issueDate;
+            Glb.StatusVM.expiryDate = Glb.license.expiryDate;
+            Glb.StatusVM.remaining = Glb.license.daysLeft;
+            Glb.StatusVM.requestCode = Glb.computer.requestCode;
+            Glb.StatusVM.licensePath = Glb.LicenseFilePath;
+            Glb.StatusVM.title = "Current License Status";
+            Glb.StatusVM.subtitle = "Information about current licensing state of your application.";
 
-        private string _licensePath;
+            // When a license file exists, its Stamp replaces the license stamp shown as the ID.
+            if (Glb.license.existingLicenseFile != null)
+            {
+                Glb.StatusVM.licenseId = Glb.license.existingLicenseFile.Stamp;
+                Glb.StatusVM.fullName = Glb.license.existingLicenseFile.UserName;
+                Glb.StatusVM.organization = Glb.license.existingLicenseFile.Organization;
+                Glb.StatusVM.emailAddress = Glb.license.existingLicenseFile.Email;
+            }
+        }
+        private void Copy_Click(object sender, RoutedEventArgs e)
+        {
+            // Clipboard.SetText throws on null, so requestCode must be set before copying.
+            Clipboard.SetText(Glb.StatusVM.requestCode);
+        }
 
-        private string _licenseStatus;
-        private string _licenseId;
-        private string _licenseFunction;
-        private string _issueDate;
-        private string _remaining;
-        private string _expiryDate;
-
-        private string _requestCode;
-
-        private string _fullName;
-        private string _organization;
-        private string _emailAddress;
-
-        public event System.ComponentModel.PropertyChangedEventHandler PropertyChanged;
-        private void OnPropertyChanged(string propertyName)
+        private void Load_Click(object sender, RoutedEventArgs e)
         {
-            if (PropertyChanged != null)
-                PropertyChanged(this, new System.ComponentModel.PropertyChangedEventArgs(propertyName));
-        }
-        public string title
-        {
-            get { return _title; }
-            set { _title = value; OnPropertyChanged("title"); }
-        }
-        public string subtitle
-        {
-            get { return _subtitle; }
-            set { _subtitle = value; OnPropertyChanged("subtitle"); }
-        }
-        public string licensePath
-        {
-            get { return _licensePath; }
-            set { _licensePath = value; OnPropertyChanged("licensePath"); }
-        }
-        public string licenseStatus
-        {
-            get { return _licenseStatus; }
-            set { _licenseStatus = value; OnPropertyChanged("licenseStatus"); }
-        }
-        public string licenseId
-        {
-            get { return _licenseId; }
-            set { _licenseId = value; OnPropertyChanged("licenseId"); }
-        }
-        public string licenseFunction
-        {
-            get { return _licenseFunction; }
-            set { _licenseFunction = value; OnPropertyChanged("licenseFunction"); }
-        }
-        public string issueDate
-        {
-            get { return _issueDate; }
-            set { _issueDate = value; OnPropertyChanged("issueDate"); }
-        }
-        public string remaining
-        {
-            get { return _remaining; }
-            set { _remaining = value; OnPropertyChanged("remaining"); }
-        }
-        public string expiryDate
-        {
-            get { return _expiryDate; }
-            set { _expiryDate = value; OnPropertyChanged("expiryDate"); }
-        }
-        public string requestCode
-        {
-            get { return _requestCode; }
-            set { _requestCode = value; OnPropertyChanged("requestCode"); }
-        }
-        public string fullName
-        {
-            get { return _fullName; }
-            set { _fullName = value; OnPropertyChanged("fullName"); }
-        }
-        public string organization
-        {
-            get { return _organization; }
-            set { _organization = value; OnPropertyChanged("organization"); }
-
-        }
-        public string emailAddress
-        {
-            get { return _emailAddress; }
-            set { _emailAddress = value; OnPropertyChanged("emailAddress"); }
+            try
+            {
+                Microsoft.Win32.OpenFileDialog open = new Microsoft.Win32.OpenFileDialog();
+                open.Filter = "XML Files | *.xml";
+                open.DefaultExt = "xml";
+                open.InitialDirectory = Path.GetDirectoryName(Glb.LicenseFilePath);
+                open.Title = Glb.strings.get("MBT05");
+                // ShowDialog returns bool?. It is false when the dialog is cancelled, and then
+                // nothing is loaded.
+                if ((bool)open.ShowDialog())
+                {
+                    // The chosen file's text is stored first so that LicenseInfo reads it back
+                    // through Glb.LicenseXml().
+                    Glb.RecordXml(File.ReadAllText(open.FileName.ToString()));
+                    Glb.license = new LicenseInfo(Glb.computer, Glb.LicenseFilePath, Glb.LicenseXml(), Glb.AppName, Glb.Prt);
+                    Glb.SetFunctionality();
+                }
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(ex.Message.ToString(), "Error!");
+            }
         }
     }
 }
