@@ -6,11 +6,9 @@ using System.IO;
 using System.Net.Http;
 using System.Text;
 using System.Text.RegularExpressions;
-using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Navigation;
 using System.Windows.Navigation;
 
 namespace velmenix.Pages.Certificate
@@ -23,10 +21,7 @@ namespace velmenix.Pages.Certificate
         string chk;
         string tempFilePath = KnownFolders.GetPath(KnownFolder.Downloads) + "\\post.data";
         string licFilePath = Glb.LicenseFilePath;
-        /// <summary>
-        /// Never assigned, so it keeps the enum default, MessageBoxButton.OK.
-        /// </summary>
-        private MessageBoxButton okBtn;
+        private MessageBoxButton okBtn = MessageBoxButton.OK;
 
         public Standard()
         {

@@ -20,10 +20,7 @@ namespace velmenix.Pages.Certificate
         string chk;
         string tempFilePath = KnownFolders.GetPath(KnownFolder.Downloads) + "\\post.data";
         string licFilePath = Glb.LicenseFilePath;
-        /// <summary>
-        /// Never assigned, so it keeps the enum default, MessageBoxButton.OK.
-        /// </summary>
-        private MessageBoxButton okBtn;
+        private MessageBoxButton okBtn = MessageBoxButton.OK;
 
         public Trial()
         {
