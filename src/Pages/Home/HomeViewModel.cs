@@ -281,17 +281,17 @@ namespace velmenix.Pages.Home
         private void RaiseFilter()
         {
             if (_filterEvent is null) { StatusText = "Engine not initialised."; return; }
-            var checked_ = GetCheckedLeafNodes();
-            if (checked_.Count == 0)
+            var checkedNodes = GetCheckedLeafNodes();
+            if (checkedNodes.Count == 0)
             {
                 StatusText = "No values checked. Expand a category and check some values first.";
                 return;
             }
             // The shared request is filled before Raise, and the handler reads it later when Revit
             // runs the event.
-            _filterHandler.Request.SelectedNodes = checked_;
+            _filterHandler.Request.SelectedNodes = checkedNodes;
             _filterHandler.Request.Mode = IsOrMode ? FilterMode.OR : FilterMode.AND;
-            StatusText = $"Selecting {checked_.Count} condition(s) in {(IsOrMode ? "OR" : "AND")} mode…";
+            StatusText = $"Selecting {checkedNodes.Count} condition(s) in {(IsOrMode ? "OR" : "AND")} mode…";
             _filterEvent.Raise();
         }
 
@@ -477,7 +477,7 @@ namespace velmenix.Pages.Home
                 int total = 0;
                 // "(no value)" sorts last and the rest sort case-insensitively. For example "b",
                 // "(no value)", "A" gives A, b, (no value).
-                foreach (var kv in values.OrderBy(k => k.Key.Equals("(no value)", StringComparison.OrdinalIgnoreCase) ? 1 : 0)
+                foreach (var kv in values.OrderBy(k => k.Key.Equals(DataCollector.NullValueDisplay, StringComparison.OrdinalIgnoreCase) ? 1 : 0)
                                          .ThenBy(k => k.Key, StringComparer.OrdinalIgnoreCase))
                 {
                     int cnt = kv.Value.Count;
