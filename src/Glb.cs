@@ -309,7 +309,6 @@ public static class Glb
                 UpdateVM.version = update.newVersion;
                 UpdateVM.link = update.downloadUrl;
                 UpdateVM.name = license.existingLicenseFile.UserName;
-                UpdateVM.version = update.newVersion;
                 UpdateVM.size = update.fileSize;
                 UpdateVM.hash = update.newHash;
             }

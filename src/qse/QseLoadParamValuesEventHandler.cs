@@ -9,7 +9,7 @@ namespace velmenix.qse
     {
         public string CategoryName { get; set; }
         public string ParameterName { get; set; }
-        public System.Collections.Generic.List<ElementId> ElementIds { get; set; }
+        public List<ElementId> ElementIds { get; set; }
     }
 
 

@@ -111,8 +111,7 @@ namespace velmenix.qse
                 // Subscribed only when a new window is built, so refocusing an existing window
                 // adds no second handler; the one a closed window left is removed first.
                 commandData.Application.ViewActivated -= OnViewActivated;
-                commandData.Application.ViewActivated +=
-                    new EventHandler<ViewActivatedEventArgs>(OnViewActivated);
+                commandData.Application.ViewActivated += OnViewActivated;
             }
             catch (Exception ex)
             {

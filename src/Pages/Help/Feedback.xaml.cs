@@ -54,8 +54,7 @@ namespace velmenix.Pages.Help
 
                     mail.IsBodyHtml = false;
                     mail.Subject = "Feedback Inquiry for " + Glb.AppName;
-                    string bod = "     Subject: " + Glb.FeedbackVM.subject + "\n        From: " + Glb.FeedbackVM.name + "\n      E-mail: " + Glb.FeedbackVM.emailAddress + "\nDescription : \n" + Glb.FeedbackVM.description + "\n";
-                    mail.Body = bod;
+                    mail.Body = "     Subject: " + Glb.FeedbackVM.subject + "\n        From: " + Glb.FeedbackVM.name + "\n      E-mail: " + Glb.FeedbackVM.emailAddress + "\nDescription : \n" + Glb.FeedbackVM.description + "\n";
                     smtp.Send(mail);
                     MessageBox.Show("Your message is sent!", "Thank You!");
                     // Inquiry will now be transferred to our e-mail through smpt.
@@ -85,17 +84,17 @@ namespace velmenix.Pages.Help
             {
                 using (HttpClient client = new HttpClient())
                 {
-                    string extraInfo = $"Status: {Glb.StatusVM?.licenseStatus?.ToString() ?? "Unknown Status"}\n" +
-                                       $"License ID: {Glb.StatusVM?.licenseId?.ToString() ?? "N/A"}\n" +
-                                       $"Function: {Glb.StatusVM?.licenseFunction?.ToString() ?? "N/A"}\n" +
-                                       $"Issue Date: {Glb.StatusVM?.issueDate?.ToString() ?? "N/A"}\n" +
-                                       $"Expiry Date: {Glb.StatusVM?.expiryDate?.ToString() ?? "N/A"}\n" +
-                                       $"Remaining: {Glb.StatusVM?.remaining?.ToString() ?? "N/A"} days\n" +
-                                       $"Request Code: {Glb.StatusVM?.requestCode?.ToString() ?? "N/A"}\n" +
-                                       $"License Path: {Glb.StatusVM?.licensePath?.ToString() ?? "N/A"}\n" +
-                                       $"Full Name: {Glb.StatusVM?.fullName?.ToString() ?? "N/A"}\n" +
-                                       $"Organization: {Glb.StatusVM?.organization?.ToString() ?? "N/A"}\n" +
-                                       $"Reg. Email: {Glb.StatusVM?.emailAddress?.ToString() ?? "N/A"}";
+                    string extraInfo = $"Status: {Glb.StatusVM?.licenseStatus ?? "Unknown Status"}\n" +
+                                       $"License ID: {Glb.StatusVM?.licenseId ?? "N/A"}\n" +
+                                       $"Function: {Glb.StatusVM?.licenseFunction ?? "N/A"}\n" +
+                                       $"Issue Date: {Glb.StatusVM?.issueDate ?? "N/A"}\n" +
+                                       $"Expiry Date: {Glb.StatusVM?.expiryDate ?? "N/A"}\n" +
+                                       $"Remaining: {Glb.StatusVM?.remaining ?? "N/A"} days\n" +
+                                       $"Request Code: {Glb.StatusVM?.requestCode ?? "N/A"}\n" +
+                                       $"License Path: {Glb.StatusVM?.licensePath ?? "N/A"}\n" +
+                                       $"Full Name: {Glb.StatusVM?.fullName ?? "N/A"}\n" +
+                                       $"Organization: {Glb.StatusVM?.organization ?? "N/A"}\n" +
+                                       $"Reg. Email: {Glb.StatusVM?.emailAddress ?? "N/A"}";
 
                     var content = new FormUrlEncodedContent(new[]
                     {
