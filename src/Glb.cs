@@ -43,7 +43,7 @@ public static class Glb
     public static string ButtonName = "VELMENIX-QSE";
     public static string ButtonText = "QSE";
     public static string ButtonTtip = "velmenix.qse";
-    public static string AssemblyName = "velmenix.qse.Main";
+    public static string CommandClassName = "velmenix.qse.Main";
     public static string HelpURL = "http://product-site.example/";
     public static string ButtonIcon = @"pack://application:,,,/velmenix.qse;component/Images/QSE.png";
     public static string ButtonImage = @"pack://application:,,,/velmenix.qse;component/Images/QSE.png";

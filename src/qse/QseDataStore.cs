@@ -115,13 +115,13 @@ namespace velmenix.qse
         /// </summary>
         /// <param name="uiapp">Revit UIApplication handle (used to reach the active UIDocument).</param>
         /// <param name="viewmodel">TreeViewModel instance that owns the checked node objects.</param>
-        /// <param name="selectedNodes">The WPF tree view hosting the nodes.</param>
+        /// <param name="treeView">The WPF tree view hosting the nodes.</param>
         /// <param name="mode">OR / AND combine logic.</param>
         /// <returns>Data-row strings or an empty array on any failure.</returns>
         public string[] UpdateSelection(
             UIApplication uiapp,
             TreeViewModel viewmodel,
-            WpfControls.TreeView selectedNodes,
+            WpfControls.TreeView treeView,
             FilterMode mode = FilterMode.OR)
         {
             // A missing application, view model or document returns no rows and leaves the Revit

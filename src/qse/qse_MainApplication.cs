@@ -19,7 +19,7 @@ namespace velmenix.qse
 
             RibbonPanel panel = application.CreateRibbonPanel(Glb.TabName, Glb.PanelName);
             var button = new PushButtonData(Glb.ButtonName, Glb.ButtonText,
-                typeof(Main).Assembly.Location, Glb.AssemblyName)
+                typeof(Main).Assembly.Location, Glb.CommandClassName)
             {
                 ToolTip = Glb.ButtonTtip,
                 Image = new BitmapImage(new Uri(Glb.ButtonIcon)),
