@@ -213,7 +213,7 @@ namespace velmenix.Pages.Certificate
                 EML.Focus();
                 return false;
             }
-            else if (emailCheck(Glb.StandardVM.emailAddress))
+            else if (emailInvalid(Glb.StandardVM.emailAddress))
             {
                 MessageBox.Show("E-mail address is not in valid format. Please correct accordingly.", "Warning!", okBtn, MessageBoxImage.Warning);
                 EML.Focus();
@@ -230,7 +230,7 @@ namespace velmenix.Pages.Certificate
         /// <summary>
         /// Returns true when the address does not match, so true means invalid.
         /// </summary>
-        private bool emailCheck(string mail)
+        private bool emailInvalid(string mail)
         {
             Match match = emailFormat.Match(mail);
             return !match.Success;

@@ -148,7 +148,7 @@ namespace velmenix.Pages.Help
                 adr.Focus();
                 return false;
             }
-            if (emailCheck(Glb.FeedbackVM.emailAddress))
+            if (emailInvalid(Glb.FeedbackVM.emailAddress))
             {
                 MessageBox.Show("E-mail address is not in valid format. Please correct accordingly.", "Warning!", okBtn, MessageBoxImage.Exclamation);
                 adr.Focus();
@@ -166,7 +166,7 @@ namespace velmenix.Pages.Help
             return true;
         }
 
-        private bool emailCheck(string mail)
+        private bool emailInvalid(string mail)
         {
             if (emailFormat.Match(mail).Success)
             {
